@@ -42,6 +42,10 @@ namespace BrabeRen.TabsHiddenStats
         internal static ConfigEntry<float> CfgWeaponTooltipSeconds;
         internal static ConfigEntry<LanguageMode> CfgLanguage;
         internal static ConfigEntry<bool>  CfgUnlimitDesc;
+        internal static ConfigEntry<bool>  CfgShowTagsOnEdit;
+
+        // 额外诊断日志的开关，跟随 VerboseLog。
+        internal static bool DiagEnabled => CfgVerbose != null && CfgVerbose.Value;
 
         private static Harmony harmony;
 
@@ -99,6 +103,8 @@ namespace BrabeRen.TabsHiddenStats
                 "解除兵种编辑器「简介」描述输入框的字数上限，可以填写任意长度的完整简介。");
             CfgClampListScroll = Config.Bind("General", "ClampListScroll", false,
                 "把服装/技能等候选列表的滚动钳制在视口边界内（实验性：可能影响超长列表拖拽，默认关闭）。");
+            CfgShowTagsOnEdit = Config.Bind("General", "ShowTagsOnEdit", true,
+                "编辑价格/简介输入框时把富文本标签显示成原文，失焦后恢复渲染。");
 
             harmony = new Harmony(Guid);
             // The mode is set before patching and before the tooltip host is created, so
@@ -154,6 +160,8 @@ namespace BrabeRen.TabsHiddenStats
             "武器属性卡片在右键之后停留多少秒自动关闭（0 = 不自动关闭）。",
             "界面语言：Auto=跟随游戏语言；Chinese=强制中文；English=强制英文。",
             "解除兵种编辑器「简介」描述输入框的字数上限，可以填写任意长度的完整简介。",
+            "把服装/技能等候选列表的滚动钳制在视口边界内（实验性：可能影响超长列表拖拽，默认关闭）。",
+            "编辑价格/简介输入框时把富文本标签显示成原文，失焦后恢复渲染。",
         };
 
         private static readonly string[] CfgDescEn = new string[]
@@ -175,6 +183,8 @@ namespace BrabeRen.TabsHiddenStats
             "How many seconds the weapon stats card stays open after right-click (0 = never auto-close).",
             "UI language: Auto = follow the game language; Chinese = force Chinese; English = force English.",
             "Removes the character limit on the unit editor's Description field so you can write a full-length description.",
+            "Clamp the scroll of the clothes/abilities candidate lists to the viewport (experimental: may affect dragging very long lists, off by default).",
+            "While editing the cost/description fields, show rich-text tags as plain text; they render again on leaving the field.",
         };
 
         /// <summary>
@@ -194,6 +204,7 @@ namespace BrabeRen.TabsHiddenStats
                 CfgScrollSensitivity, CfgTauntZeroNaN, CfgSizeNoLimit, CfgResetButtons,
                 CfgUnlimitCost, CfgUnlimitedCostRange, CfgMaxCustomCost, CfgNegativeCostUI,
                 CfgWeaponTooltip, CfgWeaponTooltipSeconds, CfgLanguage, CfgUnlimitDesc, CfgClampListScroll,
+                CfgShowTagsOnEdit,
             };
 
             if (s_descField == null)

@@ -444,8 +444,8 @@ namespace BrabeRen.TabsHiddenStats
             if (!zh) text = Localization.DeCjk(text);
 
             string prefix = "";
-            if (entry.Source == DamageSource.Projectile) prefix = zh ? "[弹药] " : "[Projectile] ";
-            else if (entry.Source == DamageSource.Summon) prefix = zh ? "[生成单位] " : "[Spawned] ";
+            if (entry.Source == WeaponStatsReader.SourceProjectile) prefix = zh ? "[弹药] " : "[Projectile] ";
+            else if (entry.Source == WeaponStatsReader.SourceSpawnedUnit) prefix = zh ? "[生成单位] " : "[Spawned] ";
 
             string number;
             // Percent values are stored as fractions: 0.25 shows as "25%". The per-second suffix
