@@ -280,11 +280,11 @@ namespace BrabeRen.TabsHiddenStats
             if (scroller == null) return;
             if (isHandle)
             {
-                // Adds the screen-pixel movement since the last event to the scroller, so the
-                // handle follows the pointer relative to where it was grabbed.
+                // Adds the screen-pixel movement since the last event to the scroller, negated
+                // because a larger offset puts the handle lower, so dragging down scrolls down.
                 float dy = eventData.position.y - lastY;
                 lastY = eventData.position.y;
-                scroller.AddOffset(dy);
+                scroller.AddOffset(-dy);
             }
             else Jump(eventData);
         }

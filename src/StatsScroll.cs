@@ -112,7 +112,8 @@ namespace BrabeRen.TabsHiddenStats
 
             HiddenStatsScroller scroller = host.gameObject.AddComponent<HiddenStatsScroller>();
             scroller.Init(rt, host, HiddenStatsPlugin.CfgScrollSensitivity.Value);
-            HiddenStatsPlugin.Diag("[HiddenStats] 属性页滚动器已挂载：" + host.name + "（行容器：" + content.name + "，原生布局保持不变，位移在渲染前叠加；无滚动条，滚轮+拖拽）");
+            CreateBar(host, page, scroller);
+            HiddenStatsPlugin.Diag("[HiddenStats] 属性页滚动器已挂载：" + host.name + "（行容器：" + content.name + "，原生布局保持不变，位移在渲染前叠加；滚动条+滚轮+拖拽）");
         }
 
         /// <summary>保证容器有 ContentSizeFitter（垂直 PreferredSize），行一增减容器自动随之缩放。</summary>

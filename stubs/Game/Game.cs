@@ -130,7 +130,16 @@ public static class Localizer
     }
 }
 
-public class UIAutoScrollRect : MonoBehaviour { public GameObject overrideSelection; }
+/// <summary>A list's auto-scroll; while overrideSelection is set, that object is the one kept selected.</summary>
+public class UIAutoScrollRect : MonoBehaviour
+{
+    public GameObject overrideSelection;
+    private void LateUpdate()
+    {
+        var es = UnityEngine.EventSystems.EventSystem.current;
+        if (overrideSelection != null && es != null && es.currentSelectedGameObject != overrideSelection) es.SetSelectedGameObject(overrideSelection);
+    }
+}
 
 // ---------------- weapons and damage ----------------
 public class Weapon : MonoBehaviour

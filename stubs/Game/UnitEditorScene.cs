@@ -130,6 +130,7 @@ namespace Landfall.TABS.UnitEditor
             crt.sizeDelta = new Vector2(0f, 2000f);
             var sr = go.AddComponent<ScrollRect>();
             sr.viewport = Rt(viewport); sr.content = crt;
+            go.AddComponent<UIAutoScrollRect>();
             return sr;
         }
 
