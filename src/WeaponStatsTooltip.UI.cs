@@ -162,13 +162,13 @@ namespace BrabeRen.TabsHiddenStats
                 {
                     m_currentAnchor = hitAnchor;
                     m_data = hitData;
+                    // Read before Show sets m_visible. Alpha restarts at 0 only on first appearance,
+                    // so moving between cells keeps the current alpha.
+                    bool wasHidden = !m_visible;
+                    // Runs only when the hovered component changes, so the timeout deadline in
+                    // m_hideAt counts from when this weapon's card appeared.
+                    Show(m_data, UnityEngine.Input.mousePosition, wasHidden);
                 }
-                // Read before Show sets m_visible. Alpha restarts at 0 only on first appearance,
-                // so moving between cells keeps the current alpha.
-                bool wasHidden = !m_visible;
-                // Runs on every hovered frame, so the timeout deadline in m_hideAt keeps moving
-                // forward while hovering.
-                Show(m_data, UnityEngine.Input.mousePosition, wasHidden);
             }
             else
             {
@@ -196,8 +196,9 @@ namespace BrabeRen.TabsHiddenStats
                 m_alpha += UnityEngine.Time.deltaTime / FadeInSeconds;
             m_alpha = UnityEngine.Mathf.Clamp01(m_alpha);
             // Hide zeroes the height and velocity, so the next appearance snaps to full size
-            // again.
-            if (m_fadingOut && m_alpha <= 0f) Hide();
+            // again. A card that timed out keeps its anchor, so it stays hidden until the pointer
+            // leaves or moves to another weapon.
+            if (m_fadingOut && m_alpha <= 0f) { Hide(); if (hovering) m_currentAnchor = hitAnchor; }
 
             // ---- 高度弹簧（仅可见时推进）----
             if (m_visible && m_data != null)

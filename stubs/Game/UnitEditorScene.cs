@@ -15,6 +15,8 @@ namespace Landfall.TABS.UnitEditor
         public UnitEditorStatsPageUI statsPage;
         public UnitEditorSaveScreen saveScreen;
         public ScrollRect propList, abilityList;
+        public UnitEditorItemCell itemCell;
+        public UnitEditorWeaponSlot weaponSlot;
         public Transform root;
 
         public static UnitEditorScene Build()
@@ -56,6 +58,15 @@ namespace Landfall.TABS.UnitEditor
             s.abilityList = BuildList(tab.transform, "AbilityList");
             s.manager.propList = s.propList;
             s.manager.abilityList = s.abilityList;
+
+            // Weapons tab: a cell of the item list and the right-hand weapon slot, each with an icon.
+            var weapons = Child(s.root, "WeaponsTab");
+            s.itemCell = Child(weapons.transform, "ItemCell").AddComponent<UnitEditorItemCell>();
+            s.itemCell.nameText = Label(s.itemCell.transform, "Name");
+            Child(s.itemCell.transform, "Icon").AddComponent<Image>();
+            s.weaponSlot = Child(weapons.transform, "WeaponSlot").AddComponent<UnitEditorWeaponSlot>();
+            s.weaponSlot.nameText = Label(s.weaponSlot.transform, "Name");
+            Child(s.weaponSlot.transform, "Icon").AddComponent<Image>();
 
             // Save screen: cost and description fields.
             var saveGo = Child(s.root, "SaveScreen");
