@@ -15,8 +15,12 @@ EngineLoop.Step();
 
 var scene = UnitEditorScene.Build();
 var unit = ScriptableObject.CreateInstance<UnitBlueprint>();
-unit.name = "Knight";
+unit.name = unit.Entity.Name = "Knight";
 unit.animationMultiplier = 1.5f;
+unit.RightWeapon = new GameObject("Flail");
+unit.RightWeapon.AddComponent<MeleeWeapon>();
+unit.RightWeapon.AddComponent<CollisionWeapon>().damage = 80f;
+unit.RightWeapon.AddComponent<Explosion>().damage = 30f;
 ContentDatabase.Load(new[] { unit });
 
 scene.statsPage.SpawnStats(scene.manager.stats);
@@ -24,6 +28,13 @@ scene.manager.LoadUnit(unit);
 Console.WriteLine("Stats page rows: " + scene.statsPage.cells.Count + " (native " + scene.manager.stats.Length + ")");
 foreach (var cell in scene.statsPage.cells)
     Console.WriteLine("  " + cell.m_NameText.LocaleID + " = " + cell.m_InputField.text);
+
+EngineLoop.Step(); // the scroller measures the page on its first frame
+Input.mousePosition = Vector3.zero; // the Stats page sits at the centre of the canvas
+Input.mouseScrollDelta = new Vector2(0f, -3f);
+EngineLoop.Step();
+Console.WriteLine("Wheel 3 notches down over the Stats page: rows moved by "
+    + ((RectTransform)scene.statsPage.contentParent).anchoredPosition.y);
 
 var step = scene.statsPage.cells[scene.manager.stats.Length + 1];
 step.m_InputField.text = "2.5";
@@ -37,7 +48,17 @@ scene.saveScreen.OnEnterSaveScreen();
 scene.saveScreen.SetCustomCost("-100");
 Console.WriteLine("Custom cost -100: saved unit cost reads " + (int)scene.manager.GetBlueprint().GetUnitCost());
 
+var sword = new GameObject("Sword").AddComponent<CharacterItem>();
+sword.gameObject.AddComponent<MeleeWeapon>();
+sword.gameObject.AddComponent<CollisionWeapon>().damage = 120f;
+scene.itemCell.Item = sword;
+scene.eventSystem.objectsUnderPointer.Add(scene.itemCell.transform.Find("Icon").gameObject);
+EngineLoop.Run(0.3f);
+Console.WriteLine("Weapon card: " + string.Join(" | ", GUI.Drawn));
+scene.eventSystem.objectsUnderPointer.Clear();
+
 Input.PressKey(KeyCode.F9);
 EngineLoop.Step();
 string export = Path.Combine(Paths.BepInExRootPath, "HiddenStats_weapon_inventory.log");
-Console.WriteLine("F9 export: " + (File.Exists(export) ? export : "not written"));
+Console.WriteLine("F9 export " + export + ":");
+Console.WriteLine(File.ReadAllText(export));
