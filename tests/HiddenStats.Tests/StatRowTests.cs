@@ -10,8 +10,11 @@ using Xunit;
 namespace HiddenStats.Tests
 {
     /// <summary>Jobs 2-5: hidden stat rows, their values and live preview, reset buttons, melee attack speed.</summary>
-    public class StatRowTests
+    public class StatRowTests : System.IDisposable
     {
+        // Lets a preview that a test asked for run out here, so it lands on no other test's editor.
+        public void Dispose() => EngineLoop.Run(0.5f);
+
         private static UnitBlueprint Unit() => ScriptableObject.CreateInstance<UnitBlueprint>();
 
         /// <summary>Opens the editor on a unit the way the game does: Stats page spawned, unit loaded, frames run.</summary>
