@@ -44,6 +44,12 @@ var saved = scene.manager.GetBlueprint();
 Console.WriteLine("Typed 2.5 into the step row: blueprint stepMultiplier = " + saved.stepMultiplier
     + ", preview rebuilt " + scene.manager.respawnCount + " time(s)");
 
+var anim = scene.statsPage.cells[scene.manager.stats.Length];
+anim.transform.Find("HiddenStatsReset").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+EngineLoop.Run(0.5f);
+Console.WriteLine("RESET on the animation row: " + anim.m_InputField.text + ", preview rebuilt "
+    + scene.manager.respawnCount + " time(s)");
+
 scene.saveScreen.OnEnterSaveScreen();
 scene.saveScreen.SetCustomCost("-100");
 Console.WriteLine("Custom cost -100: saved unit cost reads " + (int)scene.manager.GetBlueprint().GetUnitCost());
