@@ -48,8 +48,8 @@ namespace Landfall.TABS
     public class UnitButton : MonoBehaviour
     {
         public class UnitButtonData { public UnitBlueprint unit; }
-        private TextMeshProUGUI m_cost;
-        private TextMeshProUGUI m_customUnitCost;
+        internal TextMeshProUGUI m_cost;
+        internal TextMeshProUGUI m_customUnitCost;
         public void SetupUnit(UnitButtonData data)
         {
             string c = data.unit.GetUnitCost().ToString();
@@ -63,13 +63,13 @@ namespace TFBGames
 {
     public class UnitInfoBar : MonoBehaviour
     {
-        private TextMeshProUGUI unitCost;
+        internal TextMeshProUGUI unitCost;
         public void SetUnitInfo(UnitBlueprint unit) { if (unitCost != null) unitCost.text = unit.GetUnitCost().ToString(); }
     }
 
     public class BattleRadialButton : MonoBehaviour
     {
-        private TextMeshProUGUI costLabel;
+        internal TextMeshProUGUI costLabel;
         public void UpdateData(IDatabaseEntity entity)
         {
             if (costLabel != null && entity is UnitBlueprint bp) costLabel.text = bp.GetUnitCost().ToString();

@@ -16,6 +16,9 @@ namespace Landfall.TABS.UnitEditor
         public UnitEditorSaveScreen saveScreen;
         public ScrollRect propList, abilityList;
         public Transform root;
+        public TFBGames.UnitInfoBar infoBar;
+        public UnitButton unitButton;
+        public TFBGames.BattleRadialButton radialButton;
 
         public static UnitEditorScene Build()
         {
@@ -65,6 +68,15 @@ namespace Landfall.TABS.UnitEditor
             s.saveScreen.UnitDescriptionField = BuildField(saveGo.transform, "DescriptionBox");
             s.saveScreen.CostCheckmark = Child(saveGo.transform, "CostCheckmark").AddComponent<UnitEditorCheckmark>();
             s.saveScreen.saveButton = Child(saveGo.transform, "SaveButton");
+
+            // Unit info bar, a unit button and a radial menu button, each with its cost label.
+            s.infoBar = Child(s.root, "UnitInfoBar").AddComponent<TFBGames.UnitInfoBar>();
+            s.infoBar.unitCost = Child(s.infoBar.transform, "Cost").AddComponent<TextMeshProUGUI>();
+            s.unitButton = Child(s.root, "UnitButton").AddComponent<UnitButton>();
+            s.unitButton.m_cost = Child(s.unitButton.transform, "Cost").AddComponent<TextMeshProUGUI>();
+            s.unitButton.m_customUnitCost = Child(s.unitButton.transform, "CustomCost").AddComponent<TextMeshProUGUI>();
+            s.radialButton = Child(s.root, "RadialButton").AddComponent<TFBGames.BattleRadialButton>();
+            s.radialButton.costLabel = Child(s.radialButton.transform, "Cost").AddComponent<TextMeshProUGUI>();
             return s;
         }
 
