@@ -52,7 +52,11 @@ Console.WriteLine("RESET on the animation row: " + anim.m_InputField.text + ", p
 
 scene.saveScreen.OnEnterSaveScreen();
 scene.saveScreen.SetCustomCost("-100");
-Console.WriteLine("Custom cost -100: saved unit cost reads " + (int)scene.manager.GetBlueprint().GetUnitCost());
+var savedUnit = scene.manager.GetBlueprint();
+Console.WriteLine("Custom cost -100: saved unit cost reads " + (int)savedUnit.GetUnitCost());
+scene.infoBar.SetUnitInfo(savedUnit);
+Console.WriteLine("Info bar shows the cost as " + scene.infoBar.GetComponentInChildren<TMPro.TextMeshProUGUI>().text
+    + " (the game alone would show " + savedUnit.GetUnitCost() + ")");
 
 var sword = new GameObject("Sword").AddComponent<CharacterItem>();
 sword.gameObject.AddComponent<MeleeWeapon>();
@@ -68,3 +72,7 @@ EngineLoop.Step();
 string export = Path.Combine(Paths.BepInExRootPath, "HiddenStats_weapon_inventory.log");
 Console.WriteLine("F9 export " + export + ":");
 Console.WriteLine(File.ReadAllText(export));
+
+string cfgPath = Path.Combine(Paths.ConfigPath, HiddenStatsPlugin.Guid + ".cfg");
+Console.WriteLine("Settings file " + cfgPath + " (" + File.ReadAllLines(cfgPath).Length + " lines), diagnostics in "
+    + Path.Combine(Paths.BepInExRootPath, "HiddenStats_diag.log"));
