@@ -590,11 +590,11 @@ internal static class Patch_SetCustomCost
             RectTransform boxRt = (input as Component).transform as RectTransform;
             RectTransform inputRt = (field as Component).transform as RectTransform;
 
-            // The base sizes come from the first screen seen and are reused for every later call,
-            // so the stretch is always base plus DescExtraHeight and is never cumulative.
-            if (!s_stretchMeasured)
+            // The base sizes come from the first call on each screen and are reused for every later
+            // call on it, so the stretch is always base plus DescExtraHeight and is never cumulative.
+            if (!s_stretchMeasured || s_stBox != boxRt)
             {
-                s_stBox = boxRt; s_stInput = inputRt;
+                s_stBox = boxRt; s_stInput = inputRt; s_stPanel = null;
                 if (boxRt != null) { s_stBoxBaseSD = boxRt.sizeDelta; s_stBoxBasePos = boxRt.anchoredPosition; }
                 if (inputRt != null) { s_stInputBaseSD = inputRt.sizeDelta; s_stInputBasePos = inputRt.anchoredPosition; }
 
