@@ -44,14 +44,7 @@ namespace Landfall.TABS.UnitEditor
             s.statsPage = pageGo.AddComponent<UnitEditorStatsPageUI>();
             s.ui.statsPage = s.statsPage;
             var view = Stretch(Child(pageGo.transform, "Scroll View"));
-            var viewport = Stretch(Child(view.transform, "Viewport"));
-            var content = Child(viewport.transform, "Content");
-            var crt = Rt(content);
-            crt.anchorMin = new Vector2(0f, 1f); crt.anchorMax = Vector2.one; crt.pivot = new Vector2(0.5f, 1f);
-            crt.sizeDelta = new Vector2(0f, 0f);
-            var nativeSr = view.AddComponent<ScrollRect>();
-            nativeSr.viewport = Rt(viewport); nativeSr.content = crt;
-            s.statsPage.contentParent = content.transform;
+            s.statsPage.contentParent = ScrollArea(view, 0f).content;
             s.statsPage.statsCell = BuildStatCell(pageGo.transform);
 
             // Clothes and props tab: the two candidate lists.
@@ -146,14 +139,20 @@ namespace Landfall.TABS.UnitEditor
         {
             var go = Child(parent, name);
             Rt(go).sizeDelta = new Vector2(600f, 400f);
+            var sr = ScrollArea(go, 2000f);
+            go.AddComponent<UIAutoScrollRect>();
+            return sr;
+        }
+
+        /// <summary>A ScrollRect on go: go > Viewport > Content, the content hanging from the top.</summary>
+        private static ScrollRect ScrollArea(GameObject go, float contentHeight)
+        {
             var viewport = Stretch(Child(go.transform, "Viewport"));
-            var content = Child(viewport.transform, "Content");
-            var crt = Rt(content);
+            var crt = Rt(Child(viewport.transform, "Content"));
             crt.anchorMin = new Vector2(0f, 1f); crt.anchorMax = Vector2.one; crt.pivot = new Vector2(0.5f, 1f);
-            crt.sizeDelta = new Vector2(0f, 2000f);
+            crt.sizeDelta = new Vector2(0f, contentHeight);
             var sr = go.AddComponent<ScrollRect>();
             sr.viewport = Rt(viewport); sr.content = crt;
-            go.AddComponent<UIAutoScrollRect>();
             return sr;
         }
 
