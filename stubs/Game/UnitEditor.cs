@@ -38,7 +38,7 @@ namespace Landfall.TABS.UnitEditor
         /// <summary>How often the preview unit was rebuilt.</summary>
         public int respawnCount;
         public bool AutoCost { get; set; } = true;
-        public ushort CustomCost { get; private set; }
+        public ushort CustomCost { get; internal set; }
 
         private void Awake()
         {
@@ -219,7 +219,7 @@ namespace Landfall.TABS.UnitEditor
         public void SetCustomCost(string customCost)
         {
             if (!ushort.TryParse(customCost, out ushort v)) return;
-            typeof(UnitEditorManager).GetProperty("CustomCost").SetValue(UCManager, v);
+            UCManager.CustomCost = v;
             CostInputField.text = v.ToString();
             CostCheckmark.SetState(true);
             CheckSaveLegality();
