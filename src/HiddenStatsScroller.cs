@@ -220,8 +220,9 @@ namespace BrabeRen.TabsHiddenStats {
                     // offset 越大应越靠底部（anchor 上）；anchoredPosition.y 向上为正，所以取反
                     var travel = Mathf.Max(0f, trackH - handleH);
                     // need guarantees maxOffset > 1 here, so the division is safe. ty runs from 0
-                    // at the top to 1 at the bottom.
-                    var ty = maxOffset > 0f ? (offset / maxOffset) : 0f;
+                    // at the top to 1 at the bottom; an offset kept past maxOffset by stableMax
+                    // shows at the bottom, as ApplyOffset does.
+                    var ty = maxOffset > 0f ? Mathf.Clamp01(offset / maxOffset) : 0f;
                     // With travel 180 and half-way scroll, the handle sits at -90 below the
                     // track's top anchor.
                     barHandle.anchoredPosition = new Vector2(barHandle.anchoredPosition.x, -travel * ty);

@@ -203,6 +203,9 @@ namespace BrabeRen.TabsHiddenStats
 
         private static void Snapshot()
         {
+            // A call inside an open window first puts back what Restore forced, so the new
+            // snapshot records the lists' own movement types and overrides.
+            if (s_pending) { RestoreAsrOverride(); RestoreMovement(); }
             s_snaps.Clear();
             s_selected = null;
             try

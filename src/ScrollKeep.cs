@@ -272,6 +272,9 @@ namespace BrabeRen.TabsHiddenStats
 
         private static void Snapshot()
         {
+            // A call inside an open window first puts back what Restore forced, so the new
+            // snapshot records the lists' own movement types and overrides.
+            if (s_pending) { RestoreAsrOverride(); RestoreMovement(); }
             s_snaps.Clear();
             // The selection is cleared first so that a failed snapshot cannot restore a selection
             // from an earlier call.

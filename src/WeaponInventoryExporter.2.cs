@@ -97,7 +97,7 @@ namespace BrabeRen.TabsHiddenStats
                 sb.AppendLine("导出异常：" + ex);
             }
 
-            Write(sb);
+            if (!Write(sb)) return;
             HiddenStatsPlugin.Diag("[清单] 全武器多伤害方法清单已导出，蓝图 " + total + " 个，多伤害 " + multi + " 个。");
         }
 
@@ -251,15 +251,16 @@ namespace BrabeRen.TabsHiddenStats
             return list.ToArray();
         }
 
-        private static void Write(StringBuilder sb)
+        private static bool Write(StringBuilder sb)
         {
             try
             {
                 string path = Path.Combine(Paths.BepInExRootPath, "HiddenStats_weapon_inventory.log");
-                // Encoding.UTF8 writes a byte-order mark. Any write failure is silently ignored.
+                // Encoding.UTF8 writes a byte-order mark. A write failure is logged and returns false.
                 File.WriteAllText(path, sb.ToString(), Encoding.UTF8);
+                return true;
             }
-            catch (Exception) { }
+            catch (Exception e) { HiddenStatsPlugin.Diag("[清单] 清单写入失败：" + e.Message); return false; }
         }
     }
 }

@@ -91,7 +91,7 @@ namespace BrabeRen.TabsHiddenStats
                 // line. The Diag message then reports the counts reached so far.
                 sb.AppendLine("导出异常：" + e);
             }
-            WeaponInventoryExporter.Write(sb);
+            if (!WeaponInventoryExporter.Write(sb)) return;
             HiddenStatsPlugin.Diag("[清单] 全武器多伤害方法清单已导出，蓝图 " + blueprintCount + " 个，多伤害 " + multiBranchCount + " 个。");
         }
 
@@ -260,17 +260,20 @@ namespace BrabeRen.TabsHiddenStats
             return list.ToArray();
         }
 
-        private static void Write(StringBuilder sb)
+        private static bool Write(StringBuilder sb)
         {
             try
             {
-                // A fixed file name is used, so each export overwrites the previous file. Write
-                // failures are swallowed without any message.
+                // A fixed file name is used, so each export overwrites the previous file. A write
+                // failure is logged and returns false.
                 string path = Path.Combine(Paths.BepInExRootPath, "HiddenStats_weapon_inventory.log");
                 File.WriteAllText(path, sb.ToString(), Encoding.UTF8);
+                return true;
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                HiddenStatsPlugin.Diag("[清单] 清单写入失败：" + e.Message);
+                return false;
             }
         }
     }

@@ -498,12 +498,12 @@ namespace BrabeRen.TabsHiddenStats
             for (int i = 0; i < explosions.Length; i++)
             {
                 Explosion ex = explosions[i];
-                if (ex == null)
+                // Each explosion is recorded once through seen, so CollectGeneric skips it too.
+                if (ex == null || !seen.Add(ex))
                 {
                     continue;
                 }
-                // Flat explosion damage is recorded once per component through seen.
-                if (ex.damage > 0f && seen.Add(ex))
+                if (ex.damage > 0f)
                 {
                     output.Add(new DamageEntry
                     {

@@ -156,8 +156,8 @@ namespace BrabeRen.TabsHiddenStats
             {
                 m_lostTime  = 0f;
                 m_fadingOut = false;
-                // Data is replaced only when the hovered component changes. The same cell keeps
-                // its cached data even though hitData is re-resolved every frame.
+                // The card is re-shown only when the hovered component changes. The same cell
+                // takes the data re-resolved every frame, so a weapon swapped in it shows.
                 if (!ReferenceEquals(hitAnchor, m_currentAnchor))
                 {
                     m_currentAnchor = hitAnchor;
@@ -169,6 +169,7 @@ namespace BrabeRen.TabsHiddenStats
                     // m_hideAt counts from when this weapon's card appeared.
                     Show(m_data, UnityEngine.Input.mousePosition, wasHidden);
                 }
+                else m_data = hitData;
             }
             else
             {

@@ -163,7 +163,12 @@ namespace HiddenStats.Tests
             Assert.Equal(700f, list.content.anchoredPosition.y);
             Assert.Same(picked, s.eventSystem.currentSelectedGameObject);
 
-            // After the window the list's own settings come back and the position stays.
+            // A second call inside the window holds the list as well...
+            Call(s.manager, call);
+            EngineLoop.Run(0.2f);
+            Assert.Equal(700f, list.content.anchoredPosition.y);
+
+            // ...and after the window the list's own settings come back and the position stays.
             EngineLoop.Run(1f);
             Assert.Equal(700f, list.content.anchoredPosition.y);
             Assert.Equal(ScrollRect.MovementType.Elastic, list.movementType);

@@ -87,6 +87,19 @@ namespace HiddenStats.Tests
             finally { Localizer.Locale = old; EngineLoop.Run(0.5f); }
         }
 
+        [Fact]
+        public void CardListsAPercentSplashOnce()
+        {
+            Host.Load();
+            var scene = UnitEditorScene.Build();
+            var bow = Bow();
+            var blast = bow.GetComponent<RangeWeapon>().objectToSpawn.AddComponent<Explosion>();
+            blast.percentDamage = 0.25f;
+            scene.itemCell.Item = bow;
+            Point(scene, scene.itemCell);
+            Assert.Single(GUI.Drawn.FindAll(t => t.Contains("25%")));
+        }
+
         [Theory]
         [InlineData(1f, false)]
         [InlineData(0f, true)]
