@@ -260,7 +260,7 @@ namespace BrabeRen.TabsHiddenStats
 
             bool isRange = false;
             bool zh = Localization.IsChinese();
-            List<string> ammoKeys = new List<string>();
+            List<string> ammoNames = new List<string>();
             for (int i = 0; i < weapons.Count; i++)
             {
                 Weapon w = weapons[i];
@@ -289,9 +289,9 @@ namespace BrabeRen.TabsHiddenStats
                     string ammo = ReadAmmoName(range);
                     // Ammo names are kept once each in discovery order. For example "Arrow" and
                     // "Fireball" join as "Arrow, Fireball", or with "、" in Chinese mode.
-                    if (!string.IsNullOrEmpty(ammo) && !ammoKeys.Contains(ammo))
+                    if (!string.IsNullOrEmpty(ammo) && !ammoNames.Contains(ammo))
                     {
-                        ammoKeys.Add(ammo);
+                        ammoNames.Add(ammo);
                     }
                 }
             }
@@ -302,9 +302,9 @@ namespace BrabeRen.TabsHiddenStats
             CollectMeleeDamages(roots, data.Damages, out hasMeleeHit, out hasTrigger, out outsideSwing);
 
             data.IsRange = isRange;
-            if (ammoKeys.Count > 0)
+            if (ammoNames.Count > 0)
             {
-                data.AmmoName = string.Join(zh ? "、" : ", ", ammoKeys.ToArray());
+                data.AmmoName = string.Join(zh ? "、" : ", ", ammoNames.ToArray());
             }
             // Burn follows melee entries only. BurnMode is 0 for none and 1 when melee damage
             // lands only during a swing. It is 2 when any MeleeWeapon deals damage outside the
@@ -618,10 +618,10 @@ namespace BrabeRen.TabsHiddenStats
                     CollectSubtree(target, source, output, nameKey, seen, visitedGo, depth + 1);
                 }
             }
-            MeleeWeaponSpawn[] spawnersM = SafeGetComponents<MeleeWeaponSpawn>(root);
-            for (int i = 0; i < spawnersM.Length; i++)
+            MeleeWeaponSpawn[] meleeSpawns = SafeGetComponents<MeleeWeaponSpawn>(root);
+            for (int i = 0; i < meleeSpawns.Length; i++)
             {
-                MeleeWeaponSpawn s = spawnersM[i];
+                MeleeWeaponSpawn s = meleeSpawns[i];
                 if (s == null)
                 {
                     continue;
@@ -779,7 +779,7 @@ namespace BrabeRen.TabsHiddenStats
             return cached;
         }
 
-        private static object TryGetField(System.Reflection.FieldInfo fi, object obj)
+        private static object TryGetFieldValue(System.Reflection.FieldInfo fi, object obj)
         {
             if (fi == null || obj == null)
             {
@@ -958,7 +958,7 @@ namespace BrabeRen.TabsHiddenStats
                     for (int j = 0; j < fields.Length; j++)
                     {
                         string fn = fields[j].Name;
-                        object fv = TryGetField(fields[j], c);
+                        object fv = TryGetFieldValue(fields[j], c);
                         if (fv == null)
                         {
                             continue;
@@ -1020,7 +1020,7 @@ namespace BrabeRen.TabsHiddenStats
                     {
                         continue;
                     }
-                    float v = ToFloat(TryGetField(fields[j], c));
+                    float v = ToFloat(TryGetFieldValue(fields[j], c));
                     if (v <= 0f)
                     {
                         continue;
@@ -1333,15 +1333,15 @@ namespace BrabeRen.TabsHiddenStats
         {
             try
             {
-                System.Text.StringBuilder sb0 = new System.Text.StringBuilder();
-                sb0.Append(data.Name).Append('|').Append(data.Damages.Count);
-                sb0.Append('|').Append(Localization.IsChinese() ? "zh" : "en");
+                System.Text.StringBuilder sigBuilder = new System.Text.StringBuilder();
+                sigBuilder.Append(data.Name).Append('|').Append(data.Damages.Count);
+                sigBuilder.Append('|').Append(Localization.IsChinese() ? "zh" : "en");
                 for (int i = 0; i < data.Damages.Count; i++)
                 {
                     DamageEntry de = data.Damages[i];
-                    sb0.Append('|').Append(de.Source).Append(de.Branch).Append(de.Damage.ToString("0.##"));
+                    sigBuilder.Append('|').Append(de.Source).Append(de.Branch).Append(de.Damage.ToString("0.##"));
                 }
-                string sig = sb0.ToString();
+                string sig = sigBuilder.ToString();
                 if (sig == s_lastDiagSignature)
                 {
                     return;
@@ -1356,47 +1356,47 @@ namespace BrabeRen.TabsHiddenStats
                 // per-root counts below.
                 if (item != null && item.transform != null)
                 {
-                    Transform item3dRoot = null;
+                    Transform unitRoot = null;
                     try
                     {
-                        item3dRoot = item.transform.root;
+                        unitRoot = item.transform.root;
                     }
                     catch (Exception)
                     {
-                        item3dRoot = null;
+                        unitRoot = null;
                     }
-                    if (item3dRoot != null)
+                    if (unitRoot != null)
                     {
                         int subCW = 0, subPH = 0, subDT = 0, subEX = 0;
                         try
                         {
-                            subCW = item3dRoot.GetComponentsInChildren<CollisionWeapon>(true).Length;
+                            subCW = unitRoot.GetComponentsInChildren<CollisionWeapon>(true).Length;
                         }
                         catch (Exception)
                         {
                         }
                         try
                         {
-                            subPH = item3dRoot.GetComponentsInChildren<ProjectileHit>(true).Length;
+                            subPH = unitRoot.GetComponentsInChildren<ProjectileHit>(true).Length;
                         }
                         catch (Exception)
                         {
                         }
                         try
                         {
-                            subDT = item3dRoot.GetComponentsInChildren<DamageTrigger>(true).Length;
+                            subDT = unitRoot.GetComponentsInChildren<DamageTrigger>(true).Length;
                         }
                         catch (Exception)
                         {
                         }
                         try
                         {
-                            subEX = item3dRoot.GetComponentsInChildren<Explosion>(true).Length;
+                            subEX = unitRoot.GetComponentsInChildren<Explosion>(true).Length;
                         }
                         catch (Exception)
                         {
                         }
-                        sb.AppendLine("  整棵单位树 root=" + item3dRoot.name + " | CW=" + subCW + " PH=" + subPH + " DT=" + subDT + " EX=" + subEX);
+                        sb.AppendLine("  整棵单位树 root=" + unitRoot.name + " | CW=" + subCW + " PH=" + subPH + " DT=" + subDT + " EX=" + subEX);
                     }
                 }
                 for (int i = 0; i < roots.Count; i++)
@@ -1406,14 +1406,14 @@ namespace BrabeRen.TabsHiddenStats
                     {
                         continue;
                     }
-                    int n1 = SafeGetComponents<CollisionWeapon>(r).Length;
-                    int n2 = SafeGetComponents<ProjectileHit>(r).Length;
-                    int n3 = SafeGetComponents<ProjectileStickDamage>(r).Length;
-                    int n4 = SafeGetComponents<DamageTrigger>(r).Length;
-                    int n5 = SafeGetComponents<Explosion>(r).Length;
-                    int n6 = SafeGetComponents<ParentSpell>(r).Length;
-                    int n7 = SafeGetComponents<VapireBite>(r).Length;
-                    sb.AppendLine("  root[" + i + "] " + r.name + " | CW=" + n1 + " PH=" + n2 + " PS=" + n3 + " DT=" + n4 + " EX=" + n5 + " SP=" + n6 + " VB=" + n7);
+                    int collisionCount = SafeGetComponents<CollisionWeapon>(r).Length;
+                    int projectileHitCount = SafeGetComponents<ProjectileHit>(r).Length;
+                    int stickCount = SafeGetComponents<ProjectileStickDamage>(r).Length;
+                    int triggerCount = SafeGetComponents<DamageTrigger>(r).Length;
+                    int explosionCount = SafeGetComponents<Explosion>(r).Length;
+                    int spellCount = SafeGetComponents<ParentSpell>(r).Length;
+                    int biteCount = SafeGetComponents<VapireBite>(r).Length;
+                    sb.AppendLine("  root[" + i + "] " + r.name + " | CW=" + collisionCount + " PH=" + projectileHitCount + " PS=" + stickCount + " DT=" + triggerCount + " EX=" + explosionCount + " SP=" + spellCount + " VB=" + biteCount);
                     WalkHierarchy(r.transform, 2, sb);
                 }
                 DumpSpawnTargets(roots, sb);
