@@ -312,7 +312,7 @@ namespace BrabeRen.TabsHiddenStats
                 int cost = __instance.customCost;
                 if (cost == 0) return;
                 // 原版范围内的价格交给官方路径
-                if (cost > 0 && cost <= 65535) return;
+                if (cost > 0 && cost <= ushort.MaxValue) return;
 
                 if (FForceCost == null)
                     FForceCost = AccessTools.Field(typeof(UnitBlueprint), "forceCost");
@@ -326,7 +326,7 @@ namespace BrabeRen.TabsHiddenStats
                 // wraps, so -1 becomes 4294967295.
                 __result = (uint)cost;
 
-                if (cost > 65535 || cost < 0)
+                if (cost > ushort.MaxValue || cost < 0)
                 {
                     // Logs only when the value differs from the last one logged. Because the
                     // tracker starts at -1, a first cost of -1 goes unlogged.
@@ -376,8 +376,8 @@ namespace BrabeRen.TabsHiddenStats
             try
             {
                 if (NegativeCostUI.Skip(__0) || FUnitCost == null) return;
-                object obj = FUnitCost.GetValue(__instance);
-                if (obj is TMPro.TMP_Text) ((TMPro.TMP_Text)obj).text = __0.customCost.ToString();
+                object label = FUnitCost.GetValue(__instance);
+                if (label is TMPro.TMP_Text) ((TMPro.TMP_Text)label).text = __0.customCost.ToString();
             }
             catch (Exception e)
             {
@@ -407,13 +407,13 @@ namespace BrabeRen.TabsHiddenStats
                 string text = bp.customCost.ToString();
                 if (FCost != null)
                 {
-                    object o1 = FCost.GetValue(__instance);
-                    if (o1 is TMPro.TMP_Text) ((TMPro.TMP_Text)o1).text = text;
+                    object label = FCost.GetValue(__instance);
+                    if (label is TMPro.TMP_Text) ((TMPro.TMP_Text)label).text = text;
                 }
                 if (FCustom != null)
                 {
-                    object o2 = FCustom.GetValue(__instance);
-                    if (o2 is TMPro.TMP_Text) ((TMPro.TMP_Text)o2).text = text;
+                    object label = FCustom.GetValue(__instance);
+                    if (label is TMPro.TMP_Text) ((TMPro.TMP_Text)label).text = text;
                 }
             }
             catch (Exception e)
@@ -438,8 +438,8 @@ namespace BrabeRen.TabsHiddenStats
             {
                 UnitBlueprint bp = __0 as UnitBlueprint;
                 if (NegativeCostUI.Skip(bp) || FCostLabel == null) return;
-                object obj = FCostLabel.GetValue(__instance);
-                if (obj is TMPro.TMP_Text) ((TMPro.TMP_Text)obj).text = bp.customCost.ToString();
+                object label = FCostLabel.GetValue(__instance);
+                if (label is TMPro.TMP_Text) ((TMPro.TMP_Text)label).text = bp.customCost.ToString();
             }
             catch (Exception e)
             {

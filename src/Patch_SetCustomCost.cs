@@ -364,15 +364,15 @@ internal static class Patch_SetCustomCost
             // If a scrollbar is already attached, this returns early, so repeated ticks never add
             // a second one.
             if (field.verticalScrollbar != null) return;
-            RectTransform vp = field.transform as RectTransform;
-            if (vp == null) return;
+            RectTransform fieldRt = field.transform as RectTransform;
+            if (fieldRt == null) return;
 
             // 禁用变色过渡，防止悬停时刷色。
             field.transition = Selectable.Transition.None;
 
             // 轨道：挂在描述框右侧，占满高度，宽度窄
             GameObject trackGo = new GameObject("DescScrollbar", typeof(RectTransform), typeof(Image), typeof(Scrollbar));
-            trackGo.transform.SetParent(vp, false);
+            trackGo.transform.SetParent(fieldRt, false);
             RectTransform trackRt = trackGo.transform as RectTransform;
             trackRt.anchorMin = new Vector2(1f, 0f);
             trackRt.anchorMax = new Vector2(1f, 1f);
@@ -393,15 +393,15 @@ internal static class Patch_SetCustomCost
             // 滑块：填满轨道
             GameObject handleGo = new GameObject("Handle", typeof(RectTransform), typeof(Image));
             handleGo.transform.SetParent(trackGo.transform, false);
-            RectTransform hr = handleGo.transform as RectTransform;
-            hr.anchorMin = new Vector2(0f, 0f);
-            hr.anchorMax = new Vector2(1f, 1f);
-            hr.offsetMin = Vector2.zero;
-            hr.offsetMax = Vector2.zero;
+            RectTransform handleRt = handleGo.transform as RectTransform;
+            handleRt.anchorMin = new Vector2(0f, 0f);
+            handleRt.anchorMax = new Vector2(1f, 1f);
+            handleRt.offsetMin = Vector2.zero;
+            handleRt.offsetMax = Vector2.zero;
             Image bar = handleGo.GetComponent<Image>();
             bar.color = new Color(1f, 1f, 1f, 0.55f);
             sb.targetGraphic = bar;
-            sb.handleRect = hr;
+            sb.handleRect = handleRt;
 
             // Assigning the scrollbar to the field lets TMP drive the handle's size and position
             // from the text.
@@ -468,7 +468,7 @@ internal static class Patch_SetCustomCost
         return object.ReferenceEquals(f, s_descField);
     }
 
-    private static string F2(Vector2 v) { return "(" + v.x.ToString("F1") + "," + v.y.ToString("F1") + ")"; }
+    private static string FormatVector2(Vector2 v) { return "(" + v.x.ToString("F1") + "," + v.y.ToString("F1") + ")"; }
     private static void DumpDown(Transform t, int depth, int maxDepth, List<string> lines)
     {
         if (depth > maxDepth) return;
@@ -486,8 +486,8 @@ internal static class Patch_SetCustomCost
         string sz = "-";
         if (rt != null)
         {
-            sz = "anchorMin=" + F2(rt.anchorMin) + " anchorMax=" + F2(rt.anchorMax)
-               + " sizeDelta=" + F2(rt.sizeDelta) + " pos=" + F2(rt.anchoredPosition)
+            sz = "anchorMin=" + FormatVector2(rt.anchorMin) + " anchorMax=" + FormatVector2(rt.anchorMax)
+               + " sizeDelta=" + FormatVector2(rt.sizeDelta) + " pos=" + FormatVector2(rt.anchoredPosition)
                + " rectH=" + rt.rect.height.ToString("F1") + " rectW=" + rt.rect.width.ToString("F1");
         }
         string comps = "";
@@ -571,7 +571,7 @@ internal static class Patch_SetCustomCost
                 foreach (Graphic g in gs)
                 {
                     if (g == null) continue;
-                    lines.Add("  [applicator] -> " + g.gameObject.name + " col=" + g.color.ToString("F2") + " rectH=" + g.rectTransform.rect.height.ToString("F1") + " pos=" + F2(g.rectTransform.anchoredPosition));
+                    lines.Add("  [applicator] -> " + g.gameObject.name + " col=" + g.color.ToString("F2") + " rectH=" + g.rectTransform.rect.height.ToString("F1") + " pos=" + FormatVector2(g.rectTransform.anchoredPosition));
                 }
             }
         }
@@ -588,7 +588,7 @@ internal static class Patch_SetCustomCost
         try
         {
             RectTransform boxRt = (input as Component).transform as RectTransform;
-            RectTransform inputRt = (field as Component).transform as RectTransform;
+            RectTransform inputRt = field.transform as RectTransform;
 
             // The base sizes come from the first call on each screen and are reused for every later
             // call on it, so the stretch is always base plus DescExtraHeight and is never cumulative.
@@ -603,7 +603,7 @@ internal static class Patch_SetCustomCost
 
                 s_stretchMeasured = true;
                 string saveMsg = "按钮=" + (s_stSave != null);
-                if (s_stSave != null) saveMsg += " pos=" + F2(s_stSaveBasePos) + " rectH=" + s_stSave.rect.height.ToString("F1");
+                if (s_stSave != null) saveMsg += " pos=" + FormatVector2(s_stSaveBasePos) + " rectH=" + s_stSave.rect.height.ToString("F1");
                 HiddenStatsPlugin.Diag("[简介] 加高基准：boxH=" + (boxRt == null ? -1 : boxRt.rect.height) + " inputH=" + (inputRt == null ? -1 : inputRt.rect.height) + " " + saveMsg);
             }
 
@@ -624,15 +624,15 @@ internal static class Patch_SetCustomCost
                 else if (!s_panelDiagLogged)
                 {
                     s_panelDiagLogged = true;
-                    string nm2 = "";
+                    string nm = "";
                     foreach (Transform c in boxRt)
                     {
                         string comps = "";
-                        Component[] cs2 = c.GetComponents<Component>();
-                        for (int i = 0; i < cs2.Length; i++) { if (cs2[i] != null) comps += cs2[i].GetType().Name + ","; }
-                        nm2 += c.name + "{" + comps + "};";
+                        Component[] cs = c.GetComponents<Component>();
+                        for (int i = 0; i < cs.Length; i++) { if (cs[i] != null) comps += cs[i].GetType().Name + ","; }
+                        nm += c.name + "{" + comps + "};";
                     }
-                    HiddenStatsPlugin.Diag("[简介] 底板未找到 box=" + boxRt.name + " parent=" + (boxRt.parent == null ? "-" : boxRt.parent.name) + " 子级=[" + nm2 + "]");
+                    HiddenStatsPlugin.Diag("[简介] 底板未找到 box=" + boxRt.name + " parent=" + (boxRt.parent == null ? "-" : boxRt.parent.name) + " 子级=[" + nm + "]");
                 }
             }
 
@@ -657,7 +657,7 @@ internal static class Patch_SetCustomCost
             else
             {
                 // 底板没量到，保险起见把保存键放回基准。
-                if (s_stSave != null) s_stSave.anchoredPosition = new Vector2(s_stSaveBasePos.x, s_stSaveBasePos.y);
+                if (s_stSave != null) s_stSave.anchoredPosition = s_stSaveBasePos;
             }
 
             // 只打印一次节点树，便于定位外壳本体
@@ -696,10 +696,10 @@ internal static class Patch_SetCustomCost
                 RectTransform panel = FindChildRect(box, "UnitDesciption");
                 if (panel != null) { AddBoxNode(panel); }
                 // 输入框本体（与前面的节点不重复时）也一并按增量加高。
-                RectTransform sf = field.transform as RectTransform;
+                RectTransform inputRt = field.transform as RectTransform;
                 // The input's own rect is added only when it differs from the box and the panel,
                 // so no node is stretched twice.
-                if (sf != null && sf != box && sf != panel) AddBoxNode(sf);
+                if (inputRt != null && inputRt != box && inputRt != panel) AddBoxNode(inputRt);
                 if (vp != null) AddBoxNode(vp);
 
                 // 按 box 的基准高算增量。
@@ -782,7 +782,7 @@ internal static class Patch_SetCustomCost
                 // and then floored, so "3.7" becomes 3 and "-2.5" becomes -3. Values outside about
                 // -1e9..2^31 are pinned to the edges.
                 if (f < -1000000000f) v = -1000000000L;
-                else if (f > 2147483647f) v = 2147483647L;
+                else if (f > int.MaxValue) v = int.MaxValue;
                 else v = (long)Math.Floor(f);
             }
             // After this step v always lies between floorLimit and topLimit. A whole-number string
@@ -792,14 +792,14 @@ internal static class Patch_SetCustomCost
             long topLimit;
             if (HiddenStatsPlugin.CfgUnlimitedCostRange == null || HiddenStatsPlugin.CfgUnlimitedCostRange.Value)
             {
-                topLimit = 2147483647L;
+                topLimit = int.MaxValue;
             }
             else
             {
                 topLimit = HiddenStatsPlugin.CfgMaxCustomCost.Value;
                 // A configured maximum of zero or below means no extra cap, so int.MaxValue is
                 // used instead.
-                if (topLimit <= 0L) topLimit = 2147483647L;
+                if (topLimit <= 0L) topLimit = int.MaxValue;
             }
             bool wasClamped = false;
             if (v < floorLimit) { v = floorLimit; wasClamped = true; }
@@ -825,7 +825,7 @@ internal static class Patch_SetCustomCost
                     // is kept only through CustomCostLimit.
                     int pushed = cost;
                     if (pushed < 0) pushed = 0;
-                    if (pushed > 65535) pushed = 65535;
+                    if (pushed > ushort.MaxValue) pushed = ushort.MaxValue;
                     FCustomCostField.SetValue(manager, (ushort)pushed);
                 }
             }
@@ -849,7 +849,7 @@ internal static class Patch_SetCustomCost
             if (MSelectTab != null) MSelectTab.Invoke(__instance, null);
 
             // 超出 ushort 范围的价格：值变化时才打印一次，别每次输入都刷屏。
-            if (cost > 65535 || cost < 0)
+            if (cost > ushort.MaxValue || cost < 0)
             {
                 // This logs only when the out-of-range value changes, so repeated edits with the
                 // same number stay quiet.

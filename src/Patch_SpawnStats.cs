@@ -41,9 +41,9 @@ namespace BrabeRen.TabsHiddenStats
 
                 var list = new System.Collections.Generic.List<UnitEditorManager.StatsWrapper>(__0);
                 // This needs at least five entries in ExtraStats.Wrappers.
-                for (int i = 0; i < 5; i++) list.Add(ExtraStats.Wrappers[i]);
+                for (int i = 0; i < ExtraStats.Count; i++) list.Add(ExtraStats.Wrappers[i]);
                 __0 = list.ToArray();
-                HiddenStatsPlugin.Log.LogInfo("[HiddenStats] 属性页行数：" + __0.Length + "（原生 " + (__0.Length - 5) + " + 隐藏 5）");
+                HiddenStatsPlugin.Log.LogInfo("[HiddenStats] 属性页行数：" + __0.Length + "（原生 " + (__0.Length - ExtraStats.Count) + " + 隐藏 5）");
             }
             catch (Exception e)
             {
