@@ -29,7 +29,6 @@ namespace BrabeRen.TabsHiddenStats
         internal static ConfigEntry<bool>  CfgWidenAttackSpeed;
         internal static ConfigEntry<bool>  CfgVerbose;
 
-        // ---------------- 新版配置 ----------------
         internal static ConfigEntry<float> CfgScrollSensitivity;
         internal static ConfigEntry<bool>  CfgTauntZeroNaN;
         internal static ConfigEntry<bool>  CfgSizeNoLimit;

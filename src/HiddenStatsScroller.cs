@@ -22,7 +22,7 @@ namespace BrabeRen.TabsHiddenStats {
         private float stableMax;
         private float contentHeight;
         private bool wheelLogged;
-        private float prevApplied;
+        private float prevOffset;
         private int frames;
         private int lastUiScrollFrame = -10;
         private float dragLastY;
@@ -109,11 +109,11 @@ namespace BrabeRen.TabsHiddenStats {
 
         internal void AttachBar(RectTransform root, RectTransform track, RectTransform handle) {
             barRoot = root; barTrack = track; barHandle = handle;
-            var hcomp = handle.gameObject.AddComponent<HiddenStatsBarDrag>();
-            hcomp.Init(this, track, true);
+            var handleDrag = handle.gameObject.AddComponent<HiddenStatsBarDrag>();
+            handleDrag.Init(this, track, true);
             if (root != null) {
-                var rcomp = root.gameObject.AddComponent<HiddenStatsBarDrag>();
-                rcomp.Init(this, track, false);
+                var rootDrag = root.gameObject.AddComponent<HiddenStatsBarDrag>();
+                rootDrag.Init(this, track, false);
             }
         }
 
@@ -180,9 +180,9 @@ namespace BrabeRen.TabsHiddenStats {
 
             // 吸附到整数像素，避免小数残差导致抖动反馈振荡
             offset = Mathf.Round(Mathf.Clamp(offset, 0f, Mathf.Max(stableMax, maxOffset)));
-            if (offset <= 1f && prevApplied > 5f)
-                HiddenStatsPlugin.Diag("[HiddenStats] 滚动位置被清零（上一帧 " + prevApplied.ToString("F0") + "，maxOffset " + maxOffset.ToString("F0") + "）");
-            prevApplied = offset;
+            if (offset <= 1f && prevOffset > 5f)
+                HiddenStatsPlugin.Diag("[HiddenStats] 滚动位置被清零（上一帧 " + prevOffset.ToString("F0") + "，maxOffset " + maxOffset.ToString("F0") + "）");
+            prevOffset = offset;
             ApplyOffset();
             // This static value is shared by every instance. It survives the panel closing, and
             // Init and BindContent restore from it.

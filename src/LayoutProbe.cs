@@ -14,7 +14,7 @@ namespace BrabeRen.TabsHiddenStats
     {
         private static float                s_next;
         private static readonly Dictionary<int, string> s_seen = new Dictionary<int, string>();
-        private static readonly string[]    KW =
+        private static readonly string[]    NameKeywords =
         {
             "Cell", "Button", "Item", "Row", "List", "Grid", "Content", "Clothing", "Weapon",
             "Ability", "Rider", "UnitBase", "Slot", "Browser", "Selectable", "Panel", "Viewport",
@@ -37,8 +37,8 @@ namespace BrabeRen.TabsHiddenStats
         {
             if (string.IsNullOrEmpty(n)) return false;
             // Case-insensitive substring match, so "Items" also matches "Item".
-            for (int i = 0; i < KW.Length; i++)
-                if (n.IndexOf(KW[i], StringComparison.OrdinalIgnoreCase) >= 0) return true;
+            for (int i = 0; i < NameKeywords.Length; i++)
+                if (n.IndexOf(NameKeywords[i], StringComparison.OrdinalIgnoreCase) >= 0) return true;
             return false;
         }
 
@@ -69,15 +69,15 @@ namespace BrabeRen.TabsHiddenStats
                 if (!Match(rt.name)) continue;
 
                 // 只要从 Unit Editor 下长出来的（屏外的单位列表不算）
-                var p = rt.parent; bool underUED = false;
+                var p = rt.parent; bool underUnitEditor = false;
                 // The walk starts at the parent, so only an ancestor whose name contains "Unit
                 // Editor" counts, not the element itself.
                 while (p != null)
                 {
-                    if (p.name.IndexOf("Unit Editor", StringComparison.OrdinalIgnoreCase) >= 0) { underUED = true; break; }
+                    if (p.name.IndexOf("Unit Editor", StringComparison.OrdinalIgnoreCase) >= 0) { underUnitEditor = true; break; }
                     p = p.parent;
                 }
-                if (!underUED) continue;
+                if (!underUnitEditor) continue;
 
                 int id = rt.GetInstanceID();
                 string sig = "pos=" + V2(rt.anchoredPosition) + " sd=" + V2(rt.sizeDelta)

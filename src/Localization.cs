@@ -123,11 +123,11 @@ namespace BrabeRen.TabsHiddenStats
                 if (v == null) return _lastGoodLocale == -9999 ? LANG_CH : _lastGoodLocale;
                 // The enum value arrives boxed, and Convert.ToInt32 turns it into its underlying
                 // number (EN_US gives 0).
-                int b = Convert.ToInt32(v);
+                int locale = Convert.ToInt32(v);
                 // Only a successful read updates this. Every fallback path reuses it, so one good
                 // reading outlives later failures.
-                _lastGoodLocale = b;
-                return b;
+                _lastGoodLocale = locale;
+                return locale;
             }
             catch (Exception) { return _lastGoodLocale == -9999 ? LANG_CH : _lastGoodLocale; }
         }

@@ -59,18 +59,18 @@ namespace BrabeRen.TabsHiddenStats
         {
             try
             {
-                int t = RefreshRows();
+                int rowCount = RefreshRows();
                 HiddenStatsPlugin.ApplyConfigDescriptions();
                 // FindObjectsOfTypeAll also returns inactive objects, so buttons on hidden rows
                 // get the new text too.
                 var btns = Resources.FindObjectsOfTypeAll<HiddenStatsResetButton>();
-                int b = 0;
+                int buttonCount = 0;
                 for (int i = 0; i < btns.Length; i++)
                 {
                     if (btns[i] == null) continue;
-                    btns[i].ApplyLanguage(); b++;
+                    btns[i].ApplyLanguage(); buttonCount++;
                 }
-                HiddenStatsPlugin.Diag("[语言] 已按 locale=" + Localization.Locale() + " 刷新文案（" + reason + "）：隐藏行 " + t + " 个，重置按钮 " + b + " 个");
+                HiddenStatsPlugin.Diag("[语言] 已按 locale=" + Localization.Locale() + " 刷新文案（" + reason + "）：隐藏行 " + rowCount + " 个，重置按钮 " + buttonCount + " 个");
             }
             catch (Exception e) { HiddenStatsPlugin.Log.LogError("[HiddenStats] 语言刷新异常：" + e); }
         }
@@ -143,16 +143,14 @@ namespace BrabeRen.TabsHiddenStats
         {
             _cell = cell;
             _rect = transform as RectTransform;
-            Transform l = transform.Find("ResetLabel");
-            if (l != null) _label = l.GetComponent<TextMeshProUGUI>();
+            Transform labelTransform = transform.Find("ResetLabel");
+            if (labelTransform != null) _label = labelTransform.GetComponent<TextMeshProUGUI>();
             _input = (cell != null && cell.m_InputField != null)
                    ? cell.m_InputField.transform as RectTransform : null;
             if (cell != null)
             {
-                Transform tp = cell.transform.Find("Plus");
-                Transform tm = cell.transform.Find("Minus");
-                _plus  = tp as RectTransform;
-                _minus = tm as RectTransform;
+                _plus  = cell.transform.Find("Plus") as RectTransform;
+                _minus = cell.transform.Find("Minus") as RectTransform;
             }
             if (_rect != null)
             {

@@ -20,26 +20,26 @@ namespace BrabeRen.TabsHiddenStats
             {
                 Transform content = page.contentParent;
                 if (content == null) { HiddenStatsPlugin.Log.LogWarning("[HiddenStats][Hierarchy] contentParent 为空。"); return; }
-                string up = "";
+                string chain = "";
                 Transform t = content;
                 // Walks at most six levels, starting with the row container itself, so the log
                 // stays one line even in deep trees.
                 for (int i = 0; t != null && i < 6; i++)
                 {
-                    up += (i == 0 ? "" : " <- ") + t.name;
+                    chain += (i == 0 ? "" : " <- ") + t.name;
                     RectTransform r = t as RectTransform;
-                    if (r != null) up += "(w=" + r.rect.width.ToString("F0") + ",h=" + r.rect.height.ToString("F0") + ")";
+                    if (r != null) chain += "(w=" + r.rect.width.ToString("F0") + ",h=" + r.rect.height.ToString("F0") + ")";
                     LayoutGroup lg = t.GetComponent<LayoutGroup>();
-                    if (lg != null) up += "{Layout:" + lg.GetType().Name + "}";
-                    if (t.GetComponent<ScrollRect>() != null) up += "{ScrollRect}";
-                    if (t.GetComponent<ContentSizeFitter>() != null) up += "{Fitter}";
+                    if (lg != null) chain += "{Layout:" + lg.GetType().Name + "}";
+                    if (t.GetComponent<ScrollRect>() != null) chain += "{ScrollRect}";
+                    if (t.GetComponent<ContentSizeFitter>() != null) chain += "{Fitter}";
                     t = t.parent;
                 }
-                HiddenStatsPlugin.Diag("[HiddenStats][Hierarchy] 链：" + up);
-                RectTransform cRt = content as RectTransform;
+                HiddenStatsPlugin.Diag("[HiddenStats][Hierarchy] 链：" + chain);
+                RectTransform contentRt = content as RectTransform;
                 string s = "[HiddenStats][Hierarchy] 子节点数=" + content.childCount
-                    + " 容器锚点=" + (cRt != null ? cRt.anchorMin + "/" + cRt.anchorMax : "?")
-                    + " 尺寸=" + (cRt != null ? cRt.rect.width.ToString("F0") + "x" + cRt.rect.height.ToString("F0") : "?");
+                    + " 容器锚点=" + (contentRt != null ? contentRt.anchorMin + "/" + contentRt.anchorMax : "?")
+                    + " 尺寸=" + (contentRt != null ? contentRt.rect.width.ToString("F0") + "x" + contentRt.rect.height.ToString("F0") : "?");
                 string kids = "";
                 // Lists at most the first 14 rows; anything past that is left out of the log.
                 for (int i = 0; i < content.childCount && i < 14; i++)
@@ -201,8 +201,8 @@ namespace BrabeRen.TabsHiddenStats
         internal static void EnsureVisible(Transform item)
         {
             if (item == null) return;
-            HiddenStatsScroller root = item.GetComponentInParent<HiddenStatsScroller>();
-            if (root != null) { root.ScrollToTransform(item); return; }
+            HiddenStatsScroller scroller = item.GetComponentInParent<HiddenStatsScroller>();
+            if (scroller != null) { scroller.ScrollToTransform(item); return; }
             // 回退：若仍挂在原生 ScrollRect 上（罕见）
             ScrollRect sr = item.GetComponentInParent<ScrollRect>();
             if (sr == null || sr.content == null || sr.viewport == null) return;
