@@ -121,8 +121,8 @@ namespace BrabeRen.TabsHiddenStats
                 // 移除 / 装备 prop 与能力，都走 UnitEditorManager 的这几个方法。
                 MethodInfo pre = typeof(ScrollKeep).GetMethod("OnBefore", BindingFlags.Static | BindingFlags.NonPublic);
                 MethodInfo post = typeof(ScrollKeep).GetMethod("OnAfter", BindingFlags.Static | BindingFlags.NonPublic);
-                HarmonyMethod pm = new HarmonyMethod(pre);
-                HarmonyMethod qm = new HarmonyMethod(post);
+                HarmonyMethod prefix = new HarmonyMethod(pre);
+                HarmonyMethod postfix = new HarmonyMethod(post);
 
                 MethodInfo mRemoveProp = AccessTools.Method(manager, "RemoveProp");
                 MethodInfo mRemoveAbility = AccessTools.Method(manager, "RemoveAbility");
@@ -141,30 +141,30 @@ namespace BrabeRen.TabsHiddenStats
                 {
                     // Every target gets the same prefix/postfix pair, so any of these calls
                     // snapshots first and opens the hold window after.
-                    harmony.Patch(mRemoveProp, prefix: pm, postfix: qm);
+                    harmony.Patch(mRemoveProp, prefix: prefix, postfix: postfix);
                     n++;
                 }
                 // 移除能力
                 if (mRemoveAbility != null)
                 {
-                    harmony.Patch(mRemoveAbility, prefix: pm, postfix: qm);
+                    harmony.Patch(mRemoveAbility, prefix: prefix, postfix: postfix);
                     n++;
                 }
                 // 装备能力
                 if (mEquipAbility != null)
                 {
-                    harmony.Patch(mEquipAbility, prefix: pm, postfix: qm);
+                    harmony.Patch(mEquipAbility, prefix: prefix, postfix: postfix);
                     n++;
                 }
                 // 装备 prop（两种重载）
                 if (mEquip1 != null)
                 {
-                    harmony.Patch(mEquip1, prefix: pm, postfix: qm);
+                    harmony.Patch(mEquip1, prefix: prefix, postfix: postfix);
                     n++;
                 }
                 if (mEquip2 != null)
                 {
-                    harmony.Patch(mEquip2, prefix: pm, postfix: qm);
+                    harmony.Patch(mEquip2, prefix: prefix, postfix: postfix);
                     n++;
                 }
 

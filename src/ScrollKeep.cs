@@ -113,7 +113,7 @@ namespace BrabeRen.TabsHiddenStats
             {
                 Assembly gameAsm = typeof(Landfall.TABS.UnitEditor.UnitEditorManager).Assembly;
                 Type editor = typeof(Landfall.TABS.UnitEditor.UnitEditorManager);
-                Type ci = gameAsm.GetType("Landfall.TABS.CharacterItem");
+                Type characterItemType = gameAsm.GetType("Landfall.TABS.CharacterItem");
                 Type propItemData = gameAsm.GetType("Landfall.TABS.PropItemData");
                 s_asrType = gameAsm.GetType("UIAutoScrollRect");
                 // fAsrOverride stays null when the field is absent, which turns off override
@@ -123,24 +123,24 @@ namespace BrabeRen.TabsHiddenStats
                 // These lookups depend on the names of the two private static hooks below.
                 MethodInfo mBefore = typeof(ScrollKeep).GetMethod("OnBefore", BindingFlags.NonPublic | BindingFlags.Static);
                 MethodInfo mAfter = typeof(ScrollKeep).GetMethod("OnAfter", BindingFlags.NonPublic | BindingFlags.Static);
-                HarmonyMethod hb = new HarmonyMethod(mBefore);
-                HarmonyMethod ha = new HarmonyMethod(mAfter);
+                HarmonyMethod prefix = new HarmonyMethod(mBefore);
+                HarmonyMethod postfix = new HarmonyMethod(mAfter);
 
                 MethodInfo mRemoveProp = AccessTools.Method(editor, "RemoveProp");
                 MethodInfo mRemoveAbility = AccessTools.Method(editor, "RemoveAbility");
                 // When CharacterItem is not found, the lookup matches by method name alone.
-                MethodInfo mEquipAbility = AccessTools.Method(editor, "EquipNewAbility", ci == null ? null : new Type[] { ci });
-                MethodInfo mEquipProp1 = AccessTools.Method(editor, "EquipNewProp", ci == null ? null : new Type[] { ci });
-                MethodInfo mEquipProp2 = AccessTools.Method(editor, "EquipNewProp", ci != null && propItemData != null ? new Type[] { ci, propItemData } : null);
+                MethodInfo mEquipAbility = AccessTools.Method(editor, "EquipNewAbility", characterItemType == null ? null : new Type[] { characterItemType });
+                MethodInfo mEquipProp1 = AccessTools.Method(editor, "EquipNewProp", characterItemType == null ? null : new Type[] { characterItemType });
+                MethodInfo mEquipProp2 = AccessTools.Method(editor, "EquipNewProp", characterItemType != null && propItemData != null ? new Type[] { characterItemType, propItemData } : null);
 
                 int n = 0;
                 // Each found method gets the same prefix/postfix pair. Methods that are not found
                 // are skipped and only show as false in the log line.
-                if (mRemoveProp != null) { harmony.Patch(mRemoveProp, prefix: hb, postfix: ha); n++; }
-                if (mRemoveAbility != null) { harmony.Patch(mRemoveAbility, prefix: hb, postfix: ha); n++; }
-                if (mEquipAbility != null) { harmony.Patch(mEquipAbility, prefix: hb, postfix: ha); n++; }
-                if (mEquipProp1 != null) { harmony.Patch(mEquipProp1, prefix: hb, postfix: ha); n++; }
-                if (mEquipProp2 != null) { harmony.Patch(mEquipProp2, prefix: hb, postfix: ha); n++; }
+                if (mRemoveProp != null) { harmony.Patch(mRemoveProp, prefix: prefix, postfix: postfix); n++; }
+                if (mRemoveAbility != null) { harmony.Patch(mRemoveAbility, prefix: prefix, postfix: postfix); n++; }
+                if (mEquipAbility != null) { harmony.Patch(mEquipAbility, prefix: prefix, postfix: postfix); n++; }
+                if (mEquipProp1 != null) { harmony.Patch(mEquipProp1, prefix: prefix, postfix: postfix); n++; }
+                if (mEquipProp2 != null) { harmony.Patch(mEquipProp2, prefix: prefix, postfix: postfix); n++; }
                 HiddenStatsPlugin.Verbose("[滚动] 挂载：asr=" + (s_asrType != null) + " removeProp=" + (mRemoveProp != null) + " removeAbility=" + (mRemoveAbility != null) + " equipAbility=" + (mEquipAbility != null) + " equip1=" + (mEquipProp1 != null) + " equip2=" + (mEquipProp2 != null) + " 命中=" + n);
             }
             catch (Exception e)

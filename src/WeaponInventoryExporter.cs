@@ -206,8 +206,8 @@ namespace BrabeRen.TabsHiddenStats
                     string key = null;
                     try { key = entity.Name; } catch (Exception) { }
                     // A null or empty translation falls through to the prefab-name fallback below.
-                    string zh = LocalizedText.Translate(key);
-                    if (!string.IsNullOrEmpty(zh)) return StripTags(zh);
+                    string translated = LocalizedText.Translate(key);
+                    if (!string.IsNullOrEmpty(translated)) return StripTags(translated);
                 }
             }
             catch (Exception) { }

@@ -31,9 +31,9 @@ namespace BrabeRen.TabsHiddenStats
             try
             {
                 if (__instance == null) return;
-                SlotWeaponRef data = __instance.GetComponent<SlotWeaponRef>();
-                if (data == null) data = __instance.gameObject.AddComponent<SlotWeaponRef>();
-                data.Wrapper = item;
+                SlotWeaponRef slotRef = __instance.GetComponent<SlotWeaponRef>();
+                if (slotRef == null) slotRef = __instance.gameObject.AddComponent<SlotWeaponRef>();
+                slotRef.Wrapper = item;
             }
             catch (Exception ex)
             {
@@ -78,11 +78,11 @@ namespace BrabeRen.TabsHiddenStats
             var slot = go.GetComponentInParent<UnitEditorWeaponSlot>();
             if (slot != null)
             {
-                var ssd = slot.GetComponent<SlotWeaponRef>();
-                if (ssd != null && ssd.Wrapper != null)
+                var slotRef = slot.GetComponent<SlotWeaponRef>();
+                if (slotRef != null && slotRef.Wrapper != null)
                 {
                     string displayName = ReadLocalizeText(slot.nameText);
-                    data = WeaponStatsReader.ReadFromWrapper(ssd.Wrapper, displayName);
+                    data = WeaponStatsReader.ReadFromWrapper(slotRef.Wrapper, displayName);
                     return data != null && data.HasAnyWeapon;
                 }
             }
