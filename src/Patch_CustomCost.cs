@@ -185,14 +185,14 @@ namespace BrabeRen.TabsHiddenStats
                 if (!__instance.useCustomCost)
                     return;
 
-                int c = __instance.customCost;
+                int cost = __instance.customCost;
 
                 // 0 交给原版。
-                if (c == 0)
+                if (cost == 0)
                     return;
 
                 // 1..65535 交给原版，避免干扰正常自定义价格。
-                if (c > 0 && c <= 65535)
+                if (cost > 0 && cost <= 65535)
                     return;
 
                 // forceCost 非 0 时以它为准。
@@ -210,16 +210,16 @@ namespace BrabeRen.TabsHiddenStats
 
                 // Values here are outside 1..65535, and the unchecked cast wraps a negative cost,
                 // so -5 is returned as 4294967291.
-                __result = (uint)c;
+                __result = (uint)cost;
 
-                if (c > 65535 || c < 0)
+                if (cost > 65535 || cost < 0)
                 {
                     // Logs only when the cost differs from the last one logged, so repeated cost
                     // queries for the same unit don't flood the log.
-                    if (c != _lastDiag)
+                    if (cost != _lastDiag)
                     {
-                        _lastDiag = c;
-                        HiddenStatsPlugin.Diag("[价格] GetUnitCost 已按真实自定义价格返回：" + c);
+                        _lastDiag = cost;
+                        HiddenStatsPlugin.Diag("[价格] GetUnitCost 已按真实自定义价格返回：" + cost);
                     }
                 }
             }
@@ -298,16 +298,16 @@ namespace BrabeRen.TabsHiddenStats
                 if (FCost != null)
                 {
                     object obj = FCost.GetValue(__instance);
-                    TMPro.TMP_Text a = obj as TMPro.TMP_Text;
-                    if (a != null)
-                        a.text = text;
+                    TMPro.TMP_Text costLabel = obj as TMPro.TMP_Text;
+                    if (costLabel != null)
+                        costLabel.text = text;
                 }
                 if (FCustom != null)
                 {
-                    object obj2 = FCustom.GetValue(__instance);
-                    TMPro.TMP_Text b = obj2 as TMPro.TMP_Text;
-                    if (b != null)
-                        b.text = text;
+                    object obj = FCustom.GetValue(__instance);
+                    TMPro.TMP_Text customCostLabel = obj as TMPro.TMP_Text;
+                    if (customCostLabel != null)
+                        customCostLabel.text = text;
                 }
             }
             catch (Exception ex)

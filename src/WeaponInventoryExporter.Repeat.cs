@@ -236,10 +236,10 @@ namespace BrabeRen.TabsHiddenStats
             string n = raw.Replace('_', ' ').Trim();
             // Cuts at the first occurrence, but only when it is not at the start. Example:
             // "Knight_Weapons" becomes "Knight".
-            int iW = n.IndexOf(" Weapons", StringComparison.OrdinalIgnoreCase);
-            if (iW > 0) n = n.Substring(0, iW);
-            int iP = n.IndexOf(" Prefabs", StringComparison.OrdinalIgnoreCase);
-            if (iP > 0) n = n.Substring(0, iP);
+            int weaponsAt = n.IndexOf(" Weapons", StringComparison.OrdinalIgnoreCase);
+            if (weaponsAt > 0) n = n.Substring(0, weaponsAt);
+            int prefabsAt = n.IndexOf(" Prefabs", StringComparison.OrdinalIgnoreCase);
+            if (prefabsAt > 0) n = n.Substring(0, prefabsAt);
             return n;
         }
 
