@@ -268,7 +268,7 @@ namespace BrabeRen.TabsHiddenStats
             // 内容字符串
             string titleText  = zh ? "武器属性"     : "Weapon Stats";
             string nameLabel  = zh ? "名称"         : "Name";
-            string typeLabel = zh ? "武器类型"     : "Type";
+            string typeLabel  = zh ? "武器类型"     : "Type";
             string speedLabel = zh ? "攻击速度"     : "Attack Speed";
             string dmgLabel   = zh ? "武器伤害"     : "Damage";
             string ammoLabel  = zh ? "弹药"         : "Ammo";
